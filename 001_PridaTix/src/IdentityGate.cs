@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace PridaTix;
 /// <summary>Backend yazılı güven kaynakları: TCKN SHA-256 ve operasyon kodu SHA-256.</summary>
 internal static class IdentityGate {
-    internal static string NormalizeCode(string value) => value.Trim().Replace("-", "", StringComparison.Ordinal).ToUpperInvariant();
+    internal static string NormalizeCode(string value) => value.Trim().Replace("-", "").ToUpperInvariant();
     /// <summary>
     /// The code is normalized first, so dashes, surrounding spaces and lowercase are accepted, then
     /// it must be exactly twelve uppercase hex digits before hashing.

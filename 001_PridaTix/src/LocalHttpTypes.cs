@@ -36,31 +36,31 @@ internal sealed class LocalHttpResponse {
     public long ContentLength64 { set { if (listener != null) listener.ContentLength64 = value; else kestrel!.ContentLength = value; } }
     public Stream OutputStream => listener?.OutputStream ?? kestrel!.Body;
     /// <summary>
-    /// Kestrel completes the response without closing the connection; the listener closes it.
+    /// Kestrel flushes the response and completes it when the handler returns, without closing
+    /// the connection; the listener closes it.
     /// </summary>
-    public Task CloseAsync() { if (listener != null) { listener.Close(); return Task.CompletedTask; } return kestrel!.CompleteAsync(); }
+    public Task CloseAsync() { if (listener != null) { listener.Close(); return Task.CompletedTask; } return kestrel!.Body.FlushAsync(); }
 }
 internal static class PortableHttp {
     public static async Task RunAsync(int port, Func<LocalHttpContext, Task> handle, Action ready, CancellationToken token) {
-        var builder = WebApplication.CreateSlimBuilder();
         // Config sources and logging providers are cleared so no outside settings or logs affect
         // the endpoint.
-        builder.Configuration.Sources.Clear(); builder.Logging.ClearProviders();
-        builder.WebHost.UseKestrel(o => {
+        var builder = new WebHostBuilder().ConfigureAppConfiguration(c => c.Sources.Clear()).ConfigureLogging(l => l.ClearProviders());
+        builder.UseKestrel(o => {
             // Tight limits: 4 KiB body, 32 headers, 8 KiB header total, 10 s to receive headers.
             o.AddServerHeader = false; o.Limits.MaxRequestBodySize = 4096; o.Limits.MaxRequestHeaderCount = 32; o.Limits.MaxRequestHeadersTotalSize = 8192; o.Limits.RequestHeadersTimeout = TimeSpan.FromSeconds(10);
-            // Bound to loopback only, HTTP/1.1.
-            o.Listen(IPAddress.Loopback, port, listen => listen.Protocols = HttpProtocols.Http1);
+            // Bound to loopback only, HTTP/1.1 (Kestrel 2.3 serves only HTTP/1.x here).
+            o.Listen(IPAddress.Loopback, port);
         });
+        builder.Configure(a => a.Run(c => handle(LocalHttpContext.FromKestrel(c))));
         var app = builder.Build();
         try {
-            app.Run(c => handle(LocalHttpContext.FromKestrel(c)));
             // ready is only invoked after the server is actually listening.
             await app.StartAsync(token); ready();
             // Only cancellation through this token ends the wait normally.
             try { await Task.Delay(Timeout.Infinite, token); } catch (OperationCanceledException) when (token.IsCancellationRequested) { }
             // Shutdown uses no token so a cancelled token does not abort the graceful stop.
             await app.StopAsync(CancellationToken.None);
-        } finally { if (app != null) await app.DisposeAsync(); }
+        } finally { app?.Dispose(); }
     }
 }

@@ -118,7 +118,6 @@ sealed class LoginView : UserControl
         viewport.ClientSizeChanged += (_, _) => PlaceControls();
         FontChanged += (_, _) => PlaceControls();
         HandleCreated += (_, _) => PlaceControls();
-        DpiChangedAfterParent += (_, _) => PlaceControls();
         PlaceControls();
     }
 
@@ -143,7 +142,7 @@ sealed class LoginView : UserControl
             // The scale is the larger of the DPI ratio and the font growth, so a bigger font
             // enlarges the layout even at 96 DPI. For example, 144 DPI gives 1.5, and a 17-pixel
             // font adds nothing beyond that.
-            var scale = Math.Max(DeviceDpi / 96f, Font.Height / 17f);
+            var scale = Math.Max(ApplicationConfiguration.SystemDpi / 96f, Font.Height / 17f);
             // The row count covers every slot node plus each certificate under it. The layout
             // height therefore grows with the tree, not only with the number of cards.
             var required = LoginLayout.MainSize(cards.Nodes.Cast<TreeNode>().Sum(node => 1 + node.Nodes.Count), scale);

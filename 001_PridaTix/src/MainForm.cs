@@ -71,7 +71,7 @@ internal sealed class MainForm : Form
             MinimumSize = Size.Empty;
             MaximumSize = Size.Empty;
             var workingArea = Screen.FromControl(this).WorkingArea;
-            var dpiScale = DeviceDpi / 96f;
+            var dpiScale = ApplicationConfiguration.SystemDpi / 96f;
             // The height budget counts one row per certificate plus one per distinct token. For
             // example, three certificates on two tokens give 3 + 2 = 5 selections.
             var selections = cards.Count + cards.GroupBy(c => (c.ModuleId, c.SlotId, c.TokenSerial)).Count();
@@ -260,7 +260,7 @@ internal sealed class MainForm : Form
 
         Panel root;
         Panel surface;
-        var scale = DeviceDpi / 96f;
+        var scale = ApplicationConfiguration.SystemDpi / 96f;
         // Rounding up keeps every scaled size at least as large as the design size. At 125 %
         // scaling, 14 becomes 17.5 and then 18.
         int P(int n) => (int)Math.Ceiling(n * scale);

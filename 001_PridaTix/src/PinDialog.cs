@@ -103,9 +103,9 @@ internal sealed class PinDialog : Form
 
     private void LayoutOnShown(object? s,EventArgs e)
     {
-        // Uses whichever is larger, monitor DPI or font growth. For example, 144 DPI gives 1.5, so
+        // Uses whichever is larger, system DPI or font growth. For example, 144 DPI gives 1.5, so
         // the base width of 360 becomes 540.
-        float scale=Math.Max(DeviceDpi/96f,Font.Height/17f);
+        float scale=Math.Max(ApplicationConfiguration.SystemDpi/96f,Font.Height/17f);
         int width=(int)Math.Ceiling(360*scale);
         var plan=LoginLayout.Pin(width,scale);
         int height=plan["sign"].Bottom+(int)Math.Ceiling(16*scale);

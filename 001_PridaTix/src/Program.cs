@@ -66,7 +66,7 @@ internal static class Program
         {
             string? requestMethod=ctx.Request.Headers["Access-Control-Request-Method"];
             string[] requestedHeaders=(ctx.Request.Headers["Access-Control-Request-Headers"]??"")
-                .Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries);
+                .Split(',').Select(h=>h.Trim()).Where(h=>h.Length>0).ToArray();
             // The && terms bind tighter than ||, so a preflight is allowed only for POST /sign or
             // GET /health.
             bool allowed=ctx.Request.Url?.AbsolutePath=="/sign"&&requestMethod=="POST"

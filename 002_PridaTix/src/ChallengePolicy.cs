@@ -59,3 +59,7 @@ internal sealed class ChallengeReplayGuard
     // live entries are held, new challenges are refused rather than older ones evicted.
     var parsed=challenge.Origin+"/"+challenge.Id;if(challenge.Expires<=now||consumed.ContainsKey(parsed)||consumed.Count>=512)return false;consumed.Add(parsed,challenge.Expires);return true;}}
 }
+/// <summary>
+/// A validated login challenge: the fields the login view and the replay guard use.
+/// </summary>
+internal sealed record ChallengeInfo(string Id, string Origin, DateTimeOffset Expires, string CodeHash, string TcknHash);
