@@ -55,7 +55,11 @@ internal static class TokenService
         }
     }
 
-    private static async Task<JsonElement> RunAsync(object request)
+    /// <summary>
+    /// Runs off the UI thread, so a scan or a PIN entry never blocks the window while the card
+    /// works.
+    /// </summary>
+    private static Task<JsonElement> RunAsync(object request) => Task.Run(() =>
     {
         var start = new ProcessStartInfo(Setup.Value.Worker) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
         using var process = Process.Start(start) ?? throw new InvalidOperationException("ValvaniaPkcs11Worker başlatılamadı.");
@@ -63,9 +67,9 @@ internal static class TokenService
         try
         {
             var line = JsonSerializer.SerializeToUtf8Bytes(request);
-            await process.StandardInput.BaseStream.WriteAsync(line, 0, line.Length);
+            process.StandardInput.BaseStream.Write(line, 0, line.Length);
             process.StandardInput.Close();
-            var output = await process.StandardOutput.ReadToEndAsync();
+            var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             using var reply = JsonDocument.Parse(string.IsNullOrWhiteSpace(output) ? "{}" : output);
             // The worker reports a PKCS#11 failure as its own text, such as "Method C_Login
@@ -75,5 +79,5 @@ internal static class TokenService
             return reply.RootElement.Clone();
         }
         finally { lock (Sync) running = null; }
-    }
+    });
 }
