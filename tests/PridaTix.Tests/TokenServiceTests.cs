@@ -14,7 +14,7 @@ public sealed class TokenServiceTests
     {
         var card = Assert.Single(await TokenService.ScanAsync());
         Assert.True(IdentityGate.SubjectMatches(card.Subject, Client.Hash(Client.Tckn)));
-        Assert.Contains("Y", card.Subject);
+        Assert.Contains("CN=Ayşe Yılmaz", card.Subject);
         Assert.True(card.ValidFrom < DateTime.Now && DateTime.Now < card.ValidUntil);
         Assert.EndsWith("libsofthsm2.so", card.Library);
     }
