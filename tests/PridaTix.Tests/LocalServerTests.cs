@@ -18,6 +18,8 @@ public sealed class LocalServerTests : IClassFixture<Client>
     {
         using var response = await sent;
         var text = await response.Content.ReadAsStringAsync();
+        // The gate is released just after the answer is sent; a BUSY answer never held it.
+        if (response.StatusCode != HttpStatusCode.Conflict) Client.Until(() => Program.OperationGate.CurrentCount == 1);
         return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement);
     }
 
