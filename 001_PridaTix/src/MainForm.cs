@@ -534,8 +534,10 @@ internal sealed class MainForm : Form
     private void HideToTray()
     {
         ReleaseWindowAttention();
-        Hide();
+        // ShowInTaskbar goes first: under Mono, changing it recreates the handle and maps the
+        // window again, even when it was already hidden.
         ShowInTaskbar = false;
+        Hide();
     }
 
     private void ShowMain()

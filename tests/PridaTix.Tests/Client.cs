@@ -38,9 +38,9 @@ public sealed class Client : IDisposable
 
     public Client() : this(false) { }
 
-    internal Client(bool portable)
+    internal Client(bool portable, bool background = false)
     {
-        UiThread.Invoke(() => { Form = new MainForm(false, portable); Form.Show(); });
+        UiThread.Invoke(() => { Form = new MainForm(background, portable); Form.Show(); });
         try { Until(() => { try { return Get("/health").Result.IsSuccessStatusCode; } catch { return false; } }); }
         catch (TimeoutException) { throw new TimeoutException(string.Join(" | ", Ui(() => All(Form).Select(c => c.Text).ToArray()))); }
     }

@@ -142,3 +142,14 @@ public sealed class PortableServerTests
         Assert.Equal("no-store", response.Headers.CacheControl!.ToString());
     }
 }
+
+public sealed class BackgroundStartTests
+{
+    [Fact]
+    public void Background_start_leaves_the_window_in_the_tray()
+    {
+        using var client = new Client(false, true);
+        Assert.False(client.Ui(() => client.Form.Visible));
+        Assert.False(client.Ui(() => client.Form.ShowInTaskbar));
+    }
+}
