@@ -380,9 +380,9 @@ internal sealed class MainForm : Form
         certValue.Text = "Kontrol ediliyor...";
         try
         {
-            // Only the first card returned is shown. An empty result throws here and ends in the
-            // "not found" branch.
-            currentCard = (await TokenService.ScanAsync())[0];
+            // Only the first card returned is shown. An empty result throws with a card text here,
+            // so the "not found" branch shows Friendly's card message.
+            currentCard = (await TokenService.ScanAsync()).FirstOrDefault() ?? throw new InvalidOperationException("Takılı e-imza kartı bulunamadı.");
             cardValue.Text = "Hazır";
             cardValue.ForeColor = Color.FromArgb(22, 163, 74);
             // Expiry is compared with local time, so a certificate counts as expired as soon as

@@ -153,3 +153,23 @@ public sealed class BackgroundStartTests
         Assert.False(client.Ui(() => client.Form.ShowInTaskbar));
     }
 }
+
+public sealed class NoCardStartTests
+{
+    [Fact]
+    public void A_start_without_a_card_shows_the_card_message()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pridatix-" + Guid.NewGuid().ToString("N")));
+        var token = Environment.GetEnvironmentVariable("SOFTHSM2_CONF");
+        File.WriteAllText(Path.Combine(folder.FullName, "softhsm2.conf"), $"directories.tokendir = {folder.CreateSubdirectory("store").FullName}\nobjectstore.backend = file\n");
+        Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Path.Combine(folder.FullName, "softhsm2.conf"));
+        try
+        {
+            using var client = new Client();
+            var texts = client.Ui(() => Client.All(client.Form).Select(c => c.Text).ToArray());
+            Assert.Contains("Bulunamadı", texts);
+            Assert.Contains("E-İmza kartı bulunamadı. Kartı takıp yeniden deneyin.", texts);
+        }
+        finally { Environment.SetEnvironmentVariable("SOFTHSM2_CONF", token); folder.Delete(true); }
+    }
+}
