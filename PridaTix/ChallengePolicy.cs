@@ -57,7 +57,7 @@ internal sealed class ChallengeReplayGuard
     {var now=clock??DateTimeOffset.UtcNow;lock(consumed){foreach(var key in consumed.Where(p=>p.Value<=now).Select(p=>p.Key).ToArray())consumed.Remove(key);
     // The key joins origin and id, so equal ids from different origins do not collide. When 512
     // live entries are held, new challenges are refused rather than older ones evicted.
-    var parsed=challenge.Origin+"/"+challenge.Id;if(challenge.Expires<=now||consumed.ContainsKey(parsed)||consumed.Count>=512)return false;consumed.Add(parsed,challenge.Expires);return true;}}
+    var entryKey=challenge.Origin+"/"+challenge.Id;if(challenge.Expires<=now||consumed.ContainsKey(entryKey)||consumed.Count>=512)return false;consumed.Add(entryKey,challenge.Expires);return true;}}
 }
 /// <summary>
 /// A validated login challenge: the fields the login view and the replay guard use.

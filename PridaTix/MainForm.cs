@@ -264,14 +264,14 @@ internal sealed class MainForm : Form
         // Rounding up keeps every scaled size at least as large as the design size. At 125 %
         // scaling, 14 becomes 17.5 and then 18.
         int P(int n) => (int)Math.Ceiling(n * scale);
-        void Put(Control k, int x, int y, int w, int h)
+        void Put(Control control, int x, int y, int w, int h)
         {
-            k.Dock = DockStyle.None;
-            k.AutoSize = false;
+            control.Dock = DockStyle.None;
+            control.AutoSize = false;
             // Put replaces any Dock or AutoSize setting from the factory methods, so the absolute
             // 96-DPI bounds always apply.
-            k.Bounds = new Rectangle(P(x), P(y), P(w), P(h));
-            root.Controls.Add(k);
+            control.Bounds = new Rectangle(P(x), P(y), P(w), P(h));
+            root.Controls.Add(control);
         }
         void Row(string title, Label value, int y)
         {

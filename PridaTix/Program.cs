@@ -118,21 +118,21 @@ internal static class Program
         if(string.IsNullOrEmpty(approval.Pin))throw new SigningFailure("PIN_HANDOFF_EMPTY");
         // The PIN is moved into a local and blanked on the approval before signing, so a failed
         // sign does not leave it stored there.
-        object rs;string pin=approval.Pin;approval.Pin=string.Empty;try{rs=await TokenService.SignAsync(approval.Card,challengeJson,pin);}finally{pin=string.Empty;}
+        object result;string pin=approval.Pin;approval.Pin=string.Empty;try{result=await TokenService.SignAsync(approval.Card,challengeJson,pin);}finally{pin=string.Empty;}
         // Round-trips the signing result through JSON to get a mutable dictionary, so
         // operation_code can be added next to the result fields.
-        var payload=JsonSerializer.Deserialize<Dictionary<string,JsonElement>>(JsonSerializer.Serialize(rs))!;
+        var payload=JsonSerializer.Deserialize<Dictionary<string,JsonElement>>(JsonSerializer.Serialize(result))!;
         payload["operation_code"]=JsonSerializer.SerializeToElement(approval.OperationCode);
         await Json(ctx.Response,200,payload);form.SetStatus("Challenge başarıyla imzalandı.");
-        }catch(Exception ex){ClientDiagnostics.Write("sign","REQUEST_FAILED",ex is SigningFailure f2?f2.Code:ex.GetType().Name);
+        }catch(Exception ex){ClientDiagnostics.Write("sign","REQUEST_FAILED",ex is SigningFailure failure?failure.Code:ex.GetType().Name);
         if(ex is OperationCanceledException){form.SetOperationMessage("İmzalama işlemi iptal edildi.",false);}
-        else form.SetOperationMessage(ProgramFriendly(ex.Message),false);
+        else form.SetOperationMessage(Friendly(ex.Message),false);
         // The client gets only a fixed message per exception kind. Raw exception text is shown
-        // only in the local UI through ProgramFriendly.
+        // only in the local UI through Friendly.
         string message=ex is SigningFailure f?f.Message:ex is OperationCanceledException?"İmzalama iptal edildi veya giriş isteğinin süresi doldu.":(ex is InvalidDataException || ex is JsonException)?"Giriş isteği geçersiz veya süresi dolmuş. Tarayıcıdan yeniden başlatın.":"Kart işlemi tamamlanamadı. Kartı ve sürücüyü kontrol edin.";
         await Json(ctx.Response,400,new{ok=false,code="SIGN_REQUEST_FAILED",error=message});}finally{if(acquired)OperationGate.Release();if(accepted)form.FinishPortableRequest();}
     }
-    private static string ProgramFriendly(string raw)
+    private static string Friendly(string raw)
     {
         // Matches run in order. A text mentioning both C_Login and a card gets the PIN message.
         if(raw.Contains("C_Login",StringComparison.OrdinalIgnoreCase))return "PIN doğrulanamadı. PIN kodunuzu kontrol edip tekrar deneyin.";
