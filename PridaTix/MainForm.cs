@@ -200,7 +200,6 @@ internal sealed class MainForm : Form
                 // WatchServerAsync reports its own failures.
                 _ = WatchServerAsync();
                 if (!IsPortable) _ = CheckUpdatesAsync(false);
-                await Task.CompletedTask;
             }
             catch (Exception ex)
             {
@@ -443,7 +442,7 @@ internal sealed class MainForm : Form
             ownerValue.Text = "—";
         }
         // Invoke, not BeginInvoke, so the card is cleared before the server goes on.
-        if (InvokeRequired) Invoke((Action)Set);
+        if (InvokeRequired) Invoke(Set);
         else Set();
     }
 
@@ -455,7 +454,7 @@ internal sealed class MainForm : Form
             serviceValue.ForeColor = Color.FromArgb(22, 163, 74);
         }
         // The service state is posted without waiting, since only a label changes.
-        if (InvokeRequired) BeginInvoke((Action)Set);
+        if (InvokeRequired) BeginInvoke(Set);
         else Set();
     }
 

@@ -61,9 +61,8 @@ internal static class Program
                     if (!token.TokenFlags.TokenInitialized) continue;
                     var tokenSerial = token.SerialNumber.Trim();
                     using var session = slot.OpenSession(SessionType.ReadOnly);
-                    foreach (var certificate in Certificates(session))
+                    foreach (var (x509, _) in Certificates(session))
                     {
-                        var (x509, _) = certificate;
                         cards.Add(new { ModuleId = module.Name, SlotId = slot.SlotId, TokenSerial = tokenSerial, x509.Subject, x509.Issuer, Serial = x509.SerialNumber, ValidFrom = x509.NotBefore, ValidUntil = x509.NotAfter, x509.Thumbprint, Library = library });
                     }
                 }
