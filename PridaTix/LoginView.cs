@@ -33,7 +33,7 @@ sealed class LoginView : UserControl
     bool placing;
     int codeAttempts;
 
-    static readonly Color Navy = Color.FromArgb(22, 49, 80);
+    internal static readonly Color Navy = Color.FromArgb(22, 49, 80);
 
     internal LoginView(List<CardInfo> available, ChallengeInfo request)
     {
@@ -110,8 +110,8 @@ sealed class LoginView : UserControl
         next.Click += (_, _) => ConfirmRequest();
         Add("next", next);
 
-        fields["cardsCaption"].ForeColor = Color.FromArgb(50, 80, 190);
-        fields["dataCaption"].ForeColor = Color.FromArgb(50, 80, 190);
+        fields["cardsCaption"].ForeColor = Theme.Accent;
+        fields["dataCaption"].ForeColor = Theme.Accent;
         Populate(available);
         timer.Tick += (_, _) => Tick();
         timer.Start();

@@ -131,14 +131,14 @@ internal sealed class MainForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         FormBorderStyle = FormBorderStyle.FixedSingle;
         MaximizeBox = false;
-        BackColor = Color.FromArgb(246, 248, 252);
+        BackColor = Theme.Surface;
         Font = new Font("Segoe UI", 9f);
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? SystemIcons.Application;
 
         serviceValue = StatusValue("Başlatılıyor...");
         cardValue = StatusValue("Kontrol ediliyor...");
         certValue = StatusValue("Kontrol ediliyor...");
-        ownerValue = new Label { AutoSize = true, Text = "—", Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Color.FromArgb(18, 32, 51) };
+        ownerValue = new Label { AutoSize = true, Text = "—", Font = new Font("Segoe UI", 10.5f, FontStyle.Bold), ForeColor = Theme.Ink };
         message = new Label
         {
             AutoSize = false,

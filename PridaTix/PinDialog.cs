@@ -36,7 +36,7 @@ internal sealed class PinDialog : Form
         Add("identity",new Label{Text=owner+"\r\n"+challenge.Origin,Font=new Font("Tahoma",9,FontStyle.Bold),Padding=new Padding(10,6,10,6),BackColor=SystemColors.ControlLight,ForeColor=Theme.Ink,AutoEllipsis=true,UseMnemonic=false});
         Add("prompt",TextLabel("Kart PIN kodu"));
         pin=new TextBox{UseSystemPasswordChar=true,Font=new Font("Tahoma",11),AccessibleName="Seçilen e-imzanın PIN kodu"}; Add("pin",pin);
-        var show=new CheckBox{Text="PIN kodunu göster",AutoSize=false,ForeColor=Color.FromArgb(22,49,80)}; show.CheckedChanged+=(s,e)=>pin.UseSystemPasswordChar=!show.Checked; Add("show",show);
+        var show=new CheckBox{Text="PIN kodunu göster",AutoSize=false,ForeColor=LoginView.Navy}; show.CheckedChanged+=(s,e)=>pin.UseSystemPasswordChar=!show.Checked; Add("show",show);
         status=TextLabel("PIN yalnızca seçtiğiniz kartta kullanılır.\r\nSiteye gönderilmez."); status.ForeColor=Color.FromArgb(75,85,100); Add("status",status);
         var ok=LoginView.Button("İmzala ve giriş yap",true); ok.Click+=(s,e)=>Approve(); Add("sign",ok);
         var no=LoginView.Button("Vazgeç"); no.DialogResult=DialogResult.Cancel; Add("cancel",no); AcceptButton=ok; CancelButton=no;
@@ -53,7 +53,7 @@ internal sealed class PinDialog : Form
 
     private static Label TextLabel(string text,bool bold=false)=>new()
     {
-        Text=text,AutoSize=false,ForeColor=Color.FromArgb(22,49,80),
+        Text=text,AutoSize=false,ForeColor=LoginView.Navy,
         Font=new Font("Tahoma",8.5f,bold?FontStyle.Bold:FontStyle.Regular),UseMnemonic=false,TextAlign=ContentAlignment.MiddleLeft
     };
 
