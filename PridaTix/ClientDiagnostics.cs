@@ -21,13 +21,16 @@ internal static class ClientDiagnostics
 {
     private static readonly object Sync = new();
 
+    /// <summary>The log file, under the user's local application data.</summary>
+    internal static string LogFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PridaTix", "client-diagnostics.log");
+
     internal static void Write(string source, string code, string detail)
     {
         try
         {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PridaTix");
-            Directory.CreateDirectory(folder);
-            lock (Sync) File.AppendAllText(Path.Combine(folder, "client-diagnostics.log"), $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss} {source} {code} {detail}{Environment.NewLine}");
+            var file = LogFile;
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            lock (Sync) File.AppendAllText(file, $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss} {source} {code} {detail}{Environment.NewLine}");
         }
         // A log that cannot be written must not break the operation that reports to it.
         catch { }

@@ -219,7 +219,7 @@ sealed class LoginView : UserControl
 
     void ShowDiagnostics()
     {
-        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PridaTix", "client-diagnostics.log");
+        var file = ClientDiagnostics.LogFile;
         try { MessageBox.Show(this, File.Exists(file) ? string.Join(Environment.NewLine, File.ReadLines(file).TakeLast(20)) : "Henüz istemci kaydı yok.", "Valvania • İstemci kayıtları", MessageBoxButtons.OK, MessageBoxIcon.Information); }
         catch { MessageBox.Show(this, "Kayıt dosyası okunamadı.", "Valvania"); }
     }
