@@ -4,6 +4,10 @@
 /// </summary>
 internal static class ApplicationConfiguration {
     public static void Initialize() { Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); }
-    /// <summary>The system DPI, read through GDI+ since Mono has no Control.DeviceDpi.</summary>
-    public static int SystemDpi { get { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return (int)graphics.DpiX; } }
+    /// <summary>
+    /// The system DPI, read once through GDI+ since Mono has no Control.DeviceDpi; a process sees
+    /// the same system DPI for as long as it runs.
+    /// </summary>
+    public static int SystemDpi => Dpi.Value;
+    private static readonly Lazy<int> Dpi = new(() => { using var graphics = Graphics.FromHwnd(IntPtr.Zero); return (int)graphics.DpiX; });
 }
